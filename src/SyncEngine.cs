@@ -123,7 +123,7 @@ public sealed class SyncEngine
         }
 
         foreach (var d in new[] { "BepInEx/plugins", "BepInEx/patchers", "BepInEx/config" })
-            Directory.CreateDirectory(Path.Combine(ProfileDir, d.Replace('/', '\\')));
+            Directory.CreateDirectory(Path.Combine(ProfileDir, d.Replace('/', Path.DirectorySeparatorChar)));
 
         // doorstop proxy into the game folder (keep an existing one)
         var proxyInGame = Path.Combine(GameDir, "winhttp.dll");
@@ -398,7 +398,7 @@ public sealed class SyncEngine
     private string ProfilePath(string relPath)
     {
         var root = Path.GetFullPath(ProfileDir);
-        var full = Path.GetFullPath(Path.Combine(root, relPath.Replace('/', '\\')));
+        var full = Path.GetFullPath(Path.Combine(root, relPath.Replace('/', Path.DirectorySeparatorChar)));
         // The trailing separator stops a sibling such as "profile2" from passing the prefix test
         // for "profile".
         var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
