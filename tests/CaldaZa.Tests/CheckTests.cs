@@ -12,7 +12,7 @@ public class CheckTests
         var bep = site.Runtime("BepInEx/core/BepInEx.Preloader.dll");
         var missing = site.Add("BepInEx/plugins/missing.dll", "missing");
         var changed = site.Add("BepInEx/plugins/changed.dll", "new");
-        var same = site.Add("BepInEx/config/same.cfg", "same");
+        site.Add("BepInEx/config/same.cfg", "same");
         Directory.CreateDirectory(Path.Combine(site.Profile, "BepInEx/plugins"));
         Directory.CreateDirectory(Path.Combine(site.Profile, "BepInEx/config"));
         File.WriteAllText(Path.Combine(site.Profile, "BepInEx/plugins/changed.dll"), "old");
